@@ -20,7 +20,7 @@ public sealed class HttpTraceMiddleware {
     }
 
     public async Task InvokeAsync(HttpContext context) {
-        System.ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(context);
 
         var options = _options.CurrentValue;
         var path = context.Request.Path.Value ?? "";
@@ -82,7 +82,7 @@ public sealed class HttpTraceMiddleware {
             var step = new HttpTraceStep(
                 OccurredAt: startedAt, Service: _service.Name, Direction: "in",
                 Method: request.Method, Url: url,
-                StatusCode: error is null ? context.Response.StatusCode : (int?)null,
+                StatusCode: error is null ? context.Response.StatusCode : null,
                 DurationMs: watch.Elapsed.TotalMilliseconds,
                 RequestHeaders: requestHeaders,
                 ResponseHeaders: HttpTraceRedactor.RedactHeaders(context.Response.Headers.Select(
